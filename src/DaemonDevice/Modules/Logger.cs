@@ -1,0 +1,23 @@
+using System;
+using System.IO;
+
+namespace WorkerDaemon.Modules
+{
+   public class Logger {
+    private readonly string _logPath;
+
+    public Logger(string logPath) {
+        _logPath = logPath;
+        /* Clear the log file before new session. */
+        File.WriteAllText(_logPath, $"Log started at {DateTime.Now}" + Environment.NewLine);
+    }
+
+    public void Log(string message) {
+        try {
+            File.AppendAllText(_logPath,
+                $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {message}\r\n" + Environment.NewLine);
+        }
+        catch {}
+    }
+}
+}

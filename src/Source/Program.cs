@@ -1,0 +1,21 @@
+using DeviceDaemon.Modules;
+using System;
+
+namespace DeviceDaemon
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            if (args.Length < 1)
+            {
+                throw new System.Exception("Not enough input args. Usage: WorkerDaemon.exe <log-file-path>");
+            }
+
+            var Daemon = new Daemon(Console.OpenStandardInput(),
+                                    Console.OpenStandardOutput(),
+                                    args[0]);
+            Daemon.Run();
+        }
+    }
+}
