@@ -132,8 +132,8 @@ namespace WorkerDaemon.Modules
                 ["serial"] = device.Information.SerialNumber,
                 ["model"] = device.Information.ModelDescription,
                 ["version"] = device.Information.MemoryVersion.ToString(),
-                ["absolute-range"] = device.Information.Capabilities.OperatingTemperature.ToString(),
-                ["differential-range"] = device.Information.Capabilities.OperatingTemperature.ToString(),
+                ["absolute-range"] = device.Information.Capabilities.AbsoluteTemperature.ToString(),
+                ["differential-range"] = device.Information.Capabilities.DifferentialTemperature.ToString(),
             };
         }
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Inframet.RP2NUC.API;
-using Logger = WorkerDaemon.Components.Logger;
+using Logger = WorkerDaemon.Modules.Logger;
 
 namespace WorkerDaemon.Modules
 {
@@ -19,7 +19,7 @@ namespace WorkerDaemon.Modules
             { "set_position", new CommandDefinition(SetPosition, new List<Type>{typeof(float)}) },
             { "get_position", new CommandDefinition(GetPosition, new List<Type>() ) },
             { "get_info", new CommandDefinition(GetInfo, new List<Type>() ) },
-            { "set_platform_speed", new CommandDefinition(SetPlatformSpeed, new List<Type>()) }
+            { "set_platform_speed", new CommandDefinition(SetPlatformSpeed, new List<Type>{typeof(int)}) }
         };
 
         private readonly float positionThreshold = 5.0f;
