@@ -1,0 +1,142 @@
+using System;
+using System.IO;
+using System.Text.Json;
+using Xunit;
+using static DaemonTests.FrameClient;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DaemonTests
+{
+    /* The jobs that both programs share, run against each program's Daemon as its Program starts it. */
+    public abstract class DaemonContract : IDisposable
+    {
+        protected readonly FrameClient daemon;
+
+        protected DaemonContract(Func<Stream, string, Action> createDaemon)
+        {
+            Environment.SetEnvironmentVariable("INFRAMET_BLACKBODIES", "BB-1");
+            Environment.SetEnvironmentVariable("INFRAMET_RAILS", "RAIL-1,RAIL-2");
+            daemon = InProcess(createDaemon);
+        }
+
+        protected abstract string StopEmitter { get; }
+        protected abstract string ResetPosition { get; }
+
+        public void Dispose()
+        {
+            daemon.Dispose();
+        }
+
+        protected static JsonElement Ok(JsonElement response)
+        {
+            Assert.True("success" == response.GetProperty("status").GetString(), response.GetProperty("error").GetString());
+            return response.GetProperty("data");
+        }
+
+        protected static string Error(JsonElement response)
+        {
+            Assert.Equal("error", response.GetProperty("status").GetString());
+            return response.GetProperty("error").GetString();
+        }
+
+        protected JsonElement OpenRequest(string deviceType, object creationParams)
+        {
+            return daemon.Request("open", P("string", deviceType), P("dict", creationParams));
+        }
+
+        protected string Open(string deviceType, object creationParams)
+        {
+            JsonElement data = Ok(OpenRequest(deviceType, creationParams));
+            Assert.Equal("created", data.GetProperty("status").GetString());
+            return data.GetProperty("reference_id").GetString();
+        }
+
+        protected JsonElement Close(string reference)
+        {
+            return daemon.Request("close", P("string", reference));
+        }
+
+        protected JsonElement Execute(string reference, string command, params object[] args)
+        {
+            return daemon.Request("execute", P("string", reference), P("string", command), P("list", args));
+        }
+
+        protected float Read(string reference, string command, string key)
+        {
+            return Ok(Execute(reference, command)).GetProperty(key).GetSingle();
+        }
+
+        [Fact]
+        public void OpenAndCloseADevice()
+        {
+            string bb = Open("BlackBody", new { serialNumber = "BB-1" });
+            JsonElement closed = Ok(Close(bb));
+            Assert.Equal(bb, closed.GetProperty("reference_id").GetString());
+            Assert.Equal("closed", closed.GetProperty("status").GetString());
+            Assert.Equal("Invalid device reference", Error(Close(bb)));
+        }
+
+        [Fact]
+        public void OpenRefusesWhatItCannotCreate()
+        {
+            Assert.Contains("Unsupported device type: Oven", Error(OpenRequest("Oven", new { })));
+            Assert.Contains("serialNumber", Error(OpenRequest("MotorRail", new { serial = "RAIL-1" })));
+            Assert.Contains("Failed to find BB device with SN<BB-9>", Error(OpenRequest("BlackBody", new { serialNumber = "BB-9" })));
+            Assert.Contains("Unknown command: reboot", Error(daemon.Request("reboot")));
+        }
+
+        [Fact]
+        public void ExecuteRefusesBadReferencesCommandsAndParameters()
+        {
+            string rail = Open("MotorRail", new { serialNumber = "RAIL-2" });
+            Assert.Equal("Invalid device reference", Error(Execute("no-such-device", "get_position")));
+            Assert.Equal("Unsupported command: fly", Error(Execute(rail, "fly")));
+            Assert.Equal("Expected 1 parameters, got 0", Error(Execute(rail, "set_position")));
+            Assert.Equal("Parameter 0 expected Single, got String", Error(Execute(rail, "set_position", P("string", "far"))));
+            Ok(Close(rail));
+        }
+
+        [Fact]
+        public void BlackbodyEmitterFollowsItsMode()
+        {
+            string bb = Open("BlackBody", new { serialNumber = "BB-1" });
+            float background = Read(bb, "get_background_temperature", "temperature");
+            Ok(Execute(bb, "set_abs_temperature", P("float", 60.5)));
+            Assert.Equal(60.5f, Read(bb, "get_emiter_temperature", "temperature"));
+            Ok(Execute(bb, "set_diff_temperature", P("float", 10)));
+            Assert.Equal(background + 10, Read(bb, "get_emiter_temperature", "temperature"));
+            Ok(Execute(bb, StopEmitter));
+            Assert.Equal(background, Read(bb, "get_emiter_temperature", "temperature"));
+            Ok(Close(bb));
+        }
+
+        [Fact]
+        public void BlackbodyChecksEachModeAgainstItsOwnRange()
+        {
+            string bb = Open("BlackBody", new { serialNumber = "BB-1" });
+            Assert.Contains("outside of the specified range [5 - 150]", Error(Execute(bb, "set_abs_temperature", P("float", -10))));
+            Assert.Contains("outside of the specified range [-15 - 100]", Error(Execute(bb, "set_diff_temperature", P("float", 120))));
+            Ok(Execute(bb, "set_abs_temperature", P("float", 120)));
+            Ok(Execute(bb, "set_diff_temperature", P("float", -10)));
+            Ok(Close(bb));
+        }
+
+        [Fact]
+        public void MotorRailMovesResetsAndDescribesItself()
+        {
+            string rail = Open("MotorRail", new { serialNumber = "RAIL-2" });
+            Ok(Execute(rail, "set_position", P("float", 250.5)));
+            Assert.Equal(250.5f, Read(rail, "get_position", "position"));
+            Assert.Contains("Failed to move motor rail at position 5000", Error(Execute(rail, "set_position", P("float", 5000))));
+            Assert.Equal(250.5f, Read(rail, "get_position", "position"));
+            Ok(Execute(rail, ResetPosition));
+            Assert.Equal(0f, Read(rail, "get_position", "position"));
+            JsonElement info = Ok(Execute(rail, "get_info"));
+            Assert.Equal("RAIL-2", info.GetProperty("serial-number").GetString());
+            Assert.Equal("milimeter", info.GetProperty("calibration-unit").GetString());
+            Assert.Equal(1000f, info.GetProperty("max-position").GetSingle());
+            Ok(Close(rail));
+        }
+    }
+}
