@@ -138,5 +138,36 @@ namespace DaemonTests
             Assert.Equal(1000f, info.GetProperty("max-position").GetSingle());
             Ok(Close(rail));
         }
+
+        [Fact]
+        public void ClimateChamberStartsReportsAndStops()
+        {
+            using (var server = new ChamberServer())
+            {
+                string chamber = Open("ClimateChamber", new { ip = "127.0.0.1", port = server.Port });
+                JsonElement info = Ok(Execute(chamber, "get_info"));
+                Assert.Equal("Simpac stand-in chamber", info.GetProperty("system-type").GetString());
+                Assert.Equal("SIM-0001", info.GetProperty("serial-number").GetString());
+                Assert.Equal("Simpac stand-in 1.0", info.GetProperty("server-version").GetString());
+                Ok(Execute(chamber, "start", P("float", -20.5), P("float", 80)));
+                Assert.Equal(-20.5f, Read(chamber, "get_status", "temperature"));
+                Assert.Equal(80f, Read(chamber, "get_status", "humidity"));
+                Ok(Execute(chamber, "stop"));
+                Ok(Close(chamber));
+            }
+        }
+
+        [Fact]
+        public void ClimateChamberRefusesARangeItCannotReachAndAnAbsentServer()
+        {
+            using (var server = new ChamberServer())
+            {
+                string chamber = Open("ClimateChamber", new { ip = "127.0.0.1", port = server.Port });
+                Assert.Contains("Response mismatch", Error(Execute(chamber, "start", P("float", 250), P("float", 50))));
+                Assert.Equal(23f, Read(chamber, "get_status", "temperature"));
+                Ok(Close(chamber));
+            }
+            Assert.Contains("Connection refused", Error(OpenRequest("ClimateChamber", new { ip = "127.0.0.1", port = ChamberServer.FreePort() })));
+        }
     }
 }
