@@ -22,6 +22,8 @@ namespace DaemonTests
 
         protected abstract string StopEmitter { get; }
         protected abstract string ResetPosition { get; }
+        protected abstract object Camera { get; }
+        protected abstract object[] SetNuc(int index);
 
         public void Dispose()
         {
@@ -168,6 +170,98 @@ namespace DaemonTests
                 Ok(Close(chamber));
             }
             Assert.Contains("Connection refused", Error(OpenRequest("ClimateChamber", new { ip = "127.0.0.1", port = ChamberServer.FreePort() })));
+        }
+
+        [Fact]
+        public void CameraSetsLensAndImageSettingsAndReadsThemBack()
+        {
+            string camera = Open("BidentifierMwir", Camera);
+            Ok(Execute(camera, "set_fov", P("int", 2)));
+            Assert.Equal(10000f, Read(camera, "get_lens_position", "zoom"));
+            Ok(Execute(camera, "set_zoom_position", P("int", 1200)));
+            Ok(Execute(camera, "set_focus_position", P("int", 3400)));
+            JsonElement lens = Ok(Execute(camera, "get_lens_position"));
+            Assert.Equal(1200, lens.GetProperty("zoom").GetInt32());
+            Assert.Equal(3400, lens.GetProperty("focus-absolute").GetInt32());
+            Ok(Execute(camera, "set_fps", P("int", 25)));
+            Assert.Equal(25f, Read(camera, "get_fps", "fps"));
+            Ok(Execute(camera, "set_integration_time", P("int", 1500)));
+            Assert.Equal(1500f, Read(camera, "get_integration_time", "integration-time"));
+            Ok(Execute(camera, "set_digital_zoom", P("float", 2.5)));
+            Assert.Equal(2.5f, Read(camera, "get_image_processing_status", "digital-zoom"));
+            Ok(Execute(camera, "set_display_enable", P("int", 0)));
+            string config = Path.GetTempFileName();
+            File.WriteAllText(config, "fps=30\nintegration-time=800\n");
+            Ok(Execute(camera, "set_sensor_config", P("string", config)));
+            Assert.Equal(30f, Read(camera, "get_fps", "fps"));
+            Assert.Equal(800f, Read(camera, "get_integration_time", "integration-time"));
+            Ok(Close(camera));
+        }
+
+        [Fact]
+        public void CameraReportsItsIdentityAndHealth()
+        {
+            string camera = Open("BidentifierMwir", Camera);
+            Assert.Equal("MWIR640-0042", Ok(Execute(camera, "get_sensor_id")).GetProperty("sensor-id").GetString());
+            Assert.Equal("3.1.4-standin", Ok(Execute(camera, "get_package_version")).GetProperty("package-version").GetString());
+            JsonElement temperatures = Ok(Execute(camera, "get_temperatures"));
+            Assert.Equal(36, (int)temperatures.GetProperty("carrier").GetDouble());
+            Assert.Equal(34, (int)temperatures.GetProperty("lens-driver").GetDouble());
+            Assert.Equal(31, (int)temperatures.GetProperty("sensor-ambient").GetDouble());
+            Assert.Equal(77, (int)temperatures.GetProperty("sensor-internal").GetDouble());
+            Ok(Close(camera));
+        }
+
+        [Fact]
+        public void CameraRunsNucWorkOnItsTables()
+        {
+            string camera = Open("BidentifierMwir", Camera);
+            string table = Path.GetTempFileName();
+            Ok(Execute(camera, "set_nuc", SetNuc(1)));
+            Assert.Equal(1f, Read(camera, "get_image_processing_status", "current-nuc"));
+            Ok(Execute(camera, "one_point_nuc"));
+            Ok(Execute(camera, "one_point_nuc_defocus"));
+            Ok(Execute(camera, "two_point_nuc_low"));
+            Ok(Execute(camera, "two_point_nuc_high"));
+            Ok(Execute(camera, "two_point_nuc_calc", P("int", 1)));
+            Ok(Execute(camera, "save_nuc", P("int", 2)));
+            Ok(Execute(camera, "copy_nuc", P("int", 2), P("int", 3)));
+            Ok(Execute(camera, "download_nuc", P("string", table), P("int", 3)));
+            Assert.Contains("-defocus\n", File.ReadAllText(table));
+            Assert.Contains("iris=open\n", File.ReadAllText(table));
+            Ok(Execute(camera, "restore_nuc", P("int", 1)));
+            Ok(Execute(camera, "save_nuc", P("int", 3)));
+            Ok(Execute(camera, "download_nuc", P("string", table), P("int", 3)));
+            Assert.Contains("iris=closed\n", File.ReadAllText(table));
+            Ok(Close(camera));
+        }
+
+        [Fact]
+        public void CameraTransfersFiles()
+        {
+            string camera = Open("BidentifierMwir", Camera);
+            string upload = Path.GetTempFileName(), download = Path.GetTempFileName(), high = Path.GetTempFileName();
+            File.WriteAllText(upload, $"offset={Guid.NewGuid()}\n");
+            Ok(Execute(camera, "upload_nuc", P("string", upload), P("int", 4)));
+            Ok(Execute(camera, "download_nuc", P("string", download), P("int", 4)));
+            Assert.Equal(File.ReadAllText(upload), File.ReadAllText(download));
+            Ok(Execute(camera, "two_point_nuc_low"));
+            Ok(Execute(camera, "two_point_nuc_high"));
+            Ok(Execute(camera, "download_nuc_raw", P("string", download), P("string", high)));
+            Assert.NotEqual(File.ReadAllBytes(download), File.ReadAllBytes(high));
+            Ok(Execute(camera, "download_raw", P("string", download)));
+            Assert.Equal(4096, new FileInfo(download).Length);
+            Ok(Execute(camera, "download_nbc", P("string", download)));
+            Assert.StartsWith("bad-pixels=", File.ReadAllText(download));
+            Ok(Close(camera));
+        }
+
+        [Fact]
+        public void CameraAnswersAnErrorWhenSoclientRefuses()
+        {
+            string camera = Open("BidentifierMwir", Camera);
+            Assert.Contains("Soclient command:<soclient bdrlens goto_fov i::7> failed", Error(Execute(camera, "set_fov", P("int", 7))));
+            Ok(Close(camera));
         }
     }
 }

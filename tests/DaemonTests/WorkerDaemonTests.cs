@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Inframet.RP2NUC.API;
@@ -14,6 +15,8 @@ namespace DaemonTests
 
         protected override string StopEmitter => "stop_emitter";
         protected override string ResetPosition => "reset_position";
+        protected override object Camera => new { ip = "127.0.0.1", username = "camera", password = "bidentifier", port = 22 };
+        protected override object[] SetNuc(int index) => new[] { P("int", index), P("int", 1) };
 
         [Fact]
         public void BlackbodyConnectsTheFirstRailAndReportsItsRanges()
@@ -51,6 +54,25 @@ namespace DaemonTests
             Assert.Equal("Invalid device reference", Error(Close(rail)));
             Assert.False(DeviceRetriever.Instance[1].IsConnected);
         }
+
+        [Fact]
+        public void CameraCleansEccAndDownloadsItsNewestSnapshotAndItsNucTableList()
+        {
+            string camera = Open("BidentifierMwir", Camera);
+            string first = Path.GetTempFileName(), second = Path.GetTempFileName();
+            Ok(Execute(camera, "download_snapshot", P("string", first)));
+            Ok(Execute(camera, "download_snapshot", P("string", second)));
+            Assert.StartsWith("P5\n64 48\n", File.ReadAllText(second));
+            Assert.NotEqual(File.ReadAllBytes(first), File.ReadAllBytes(second));
+            Ok(Execute(camera, "clean_ecc"));
+            Ok(Execute(camera, "save_nuc", P("int", 2)));
+            Ok(Execute(camera, "download_nuc", P("string", first), P("int", 2)));
+            Assert.Contains("ecc-faults=0\n", File.ReadAllText(first));
+            Ok(Execute(camera, "set_nuc", SetNuc(2)));
+            Ok(Execute(camera, "download_nuc_table", P("string", first)));
+            Assert.Contains("\n2,1,", File.ReadAllText(first));
+            Ok(Close(camera));
+        }
     }
 
     public class DeviceDaemonTests : DaemonContract
@@ -61,5 +83,15 @@ namespace DaemonTests
 
         protected override string StopEmitter => "stop_emiter";
         protected override string ResetPosition => "reset_poisition";
+        protected override object Camera => new { ip = "127.0.0.1", username = "camera", password = "bidentifier" };
+        protected override object[] SetNuc(int index) => new[] { P("int", index) };
+
+        [Fact]
+        public void CameraAnswersAnErrorWhenBdrnucFails()
+        {
+            string camera = Open("BidentifierMwir", Camera);
+            Assert.Contains("Failed when executing \"bdrnuc restore 9\"", Error(Execute(camera, "restore_nuc", P("int", 9))));
+            Ok(Close(camera));
+        }
     }
 }
