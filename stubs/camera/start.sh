@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Stand-in for the Bidentifier MWIR camera (a Linux device reached over SSH and SCP): run as root.
-# It creates the camera account, installs the camera-tool stand-ins from bin/ where that account's
+# It creates the camera account, installs the camera-tool stand-ins from tools/ where that account's
 # commands find them, creates the camera's folders and starts Debian's OpenSSH server with its own
 # config and host key on 127.0.0.1, port 22. Running it again restarts that server and keeps the camera's state.
 set -euo pipefail
@@ -9,7 +9,7 @@ conf=/etc/camera-ssh
 id camera >/dev/null 2>&1 || useradd --create-home --shell /bin/bash camera
 echo camera:bidentifier | chpasswd
 install -d -o camera -g camera /media/image /settings ~camera/bin
-install -m 755 "$here"/bin/* ~camera/bin/
+install -m 755 "$here"/tools/* ~camera/bin/
 install -d -m 700 "$conf" /run/sshd
 [ -f "$conf/host_ed25519_key" ] || ssh-keygen -q -t ed25519 -N '' -f "$conf/host_ed25519_key"
 cat > "$conf/sshd_config" <<CONFIG
