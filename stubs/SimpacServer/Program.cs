@@ -106,7 +106,7 @@ namespace SimpacServer
                     double value = double.Parse(command[3], CultureInfo.InvariantCulture);
                     if (value < variable.Minimum || value > variable.Maximum)
                     {
-                        throw new ArgumentOutOfRangeException(variable.Name, $"{value} is outside [{variable.Minimum} - {variable.Maximum}]");
+                        throw new ArgumentException($"{variable.Name} {value} is outside [{variable.Minimum} - {variable.Maximum}]");
                     }
                     variable.Nominal = value;
                     break;
