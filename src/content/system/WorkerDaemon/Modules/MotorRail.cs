@@ -117,11 +117,15 @@ namespace WorkerDaemon.Modules
 
                 var minPosition = position - positionThreshold;
                 var maxPosition = position + positionThreshold;
+                var lastPosition = float.NaN;
 
                 //Rail motion is not instant.
-                //Have to wait until it reaches desired position
+                //Have to wait until it reaches desired position, or stops short of it
                 while (device.Position < minPosition || device.Position > maxPosition)
                 {
+                    if (device.Position == lastPosition)
+                        throw new ApplicationException(string.Format("motor rail stopped at position {0}", lastPosition));
+                    lastPosition = device.Position;
                     Thread.Sleep(1000);
                 }
                 logger.Log("Motor rail motion complete");

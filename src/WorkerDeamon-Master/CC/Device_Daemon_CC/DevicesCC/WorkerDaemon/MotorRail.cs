@@ -110,8 +110,14 @@ namespace DeviceDaemon.Modules
                 device.SetPosition(position);
                 var lowerValBound = position - positionThreshold;
                 var upperValBound = position + positionThreshold;
+                var lastPosition = float.NaN;
                 while (device.Position < lowerValBound || device.Position > upperValBound)
                 { // sleep between checks to reduce load on daemon.
+                    if (device.Position == lastPosition)
+                    {
+                        throw new ApplicationException($"motor rail stopped at position {lastPosition}");
+                    }
+                    lastPosition = device.Position;
                     Thread.Sleep(1000);
                 }
                 logger.Log($"Motor rail motion complete");
