@@ -59,6 +59,9 @@ namespace DaemonTests
             });
         }
 
+        /* Whether a request's length goes out a byte at a time, a moment apart, as a pipe may deliver it. */
+        public bool SplitsLength { get; set; }
+
         public static string ExePath(string exe)
         {
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe);
@@ -74,7 +77,15 @@ namespace DaemonTests
             byte[] body = JsonSerializer.SerializeToUtf8Bytes(new { id = "1", type = "request", data = new { name, @params = parameters } });
             byte[] length = BitConverter.GetBytes(body.Length);
             Array.Reverse(length);
-            toDaemon.Write(length.Concat(body).ToArray(), 0, length.Length + body.Length);
+            byte[] frame = length.Concat(body).ToArray();
+            int sent = 0;
+            for (; SplitsLength && sent < length.Length; sent++)
+            {
+                toDaemon.Write(frame, sent, 1);
+                toDaemon.Flush();
+                Thread.Sleep(100);
+            }
+            toDaemon.Write(frame, sent, frame.Length - sent);
             toDaemon.Flush();
             byte[] header = ReadFully(4);
             Array.Reverse(header);

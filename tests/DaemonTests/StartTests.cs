@@ -27,6 +27,8 @@ namespace DaemonTests
                 JsonElement response = daemon.Request("close", P("string", "nothing-open"));
                 Assert.Equal("error", response.GetProperty("status").GetString());
                 Assert.Equal("Invalid device reference", response.GetProperty("error").GetString());
+                daemon.SplitsLength = true;
+                Assert.Equal("Invalid device reference", daemon.Request("close", P("string", "nothing-open")).GetProperty("error").GetString());
             }
         }
     }

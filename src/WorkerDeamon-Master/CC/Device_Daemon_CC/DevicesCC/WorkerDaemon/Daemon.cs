@@ -75,7 +75,13 @@ namespace DeviceDaemon.Modules
         private Message ReadMessage()
         {
             var lenBuffer = new byte[4];
-            _stdIn.Read(lenBuffer, 0, 4);
+            var lenRead = 0;
+            while (lenRead < 4)
+            {
+                var count = _stdIn.Read(lenBuffer, lenRead, 4 - lenRead);
+                if (count == 0) throw new EndOfStreamException("Input stream closed");
+                lenRead += count;
+            }
             foreach (byte b in lenBuffer)
             {
                 _logger.Log($"len byte: 0x{b:X}"); // Hex format
