@@ -156,6 +156,10 @@ namespace DaemonTests
                 Assert.Equal(80f, Read(chamber, "get_status", "humidity"));
                 Ok(Execute(chamber, "stop"));
                 Ok(Close(chamber));
+                string relayed = Open("ClimateChamber", new { ip = "127.0.0.1", port = server.RelayInPieces() });
+                Assert.Equal("SIM-0001", Ok(Execute(relayed, "get_info")).GetProperty("serial-number").GetString());
+                Assert.Equal(-20.5f, Read(relayed, "get_status", "temperature"));
+                Ok(Close(relayed));
             }
         }
 

@@ -143,6 +143,12 @@ namespace WorkerDaemon.Modules {
             stream.Write(cmd, 0, cmd.Length);
             var buffer = new byte[512];
             var bytes = stream.Read(buffer, 0, buffer.Length);
+            // The reply may come in pieces: read on until its 0x0D, or until the server closes.
+            while (bytes > 0 && Array.IndexOf(buffer, CommandDelimiter, 0, bytes) < 0) {
+                var more = stream.Read(buffer, bytes, buffer.Length - bytes);
+                if (more == 0) break;
+                bytes += more;
+            }
         
             // Convert to string and split
             var response = Encoding.GetEncoding("ISO-8859-1").GetString(buffer, 0, bytes);

@@ -161,6 +161,13 @@ namespace DeviceDaemon.Modules
 
                     var buffer = new byte[512];
                     var count = stream.Read(buffer, 0, buffer.Length);
+                    // the reply may come in pieces: read on until its 0x0D, or until the server closes
+                    while (count > 0 && Array.IndexOf(buffer, CommandDelimiter, 0, count) < 0)
+                    {
+                        var more = stream.Read(buffer, count, buffer.Length - count);
+                        if (more == 0) break;
+                        count += more;
+                    }
                     
                     string response = Encoding.GetEncoding("ISO-8859-1").GetString(buffer, 0, count);
                     var responseData = response.Split('¶');
