@@ -428,6 +428,10 @@ namespace WorkerDaemon.Modules
                 this.logger.Log("BDRMWIR sending cmd: " + cmd);
                 ssh.Disconnect();
             }
+            if (res.ExitStatus != 0)
+            {
+                throw new ApplicationException($"Failed when executing \"{cmd}\", got: {res.Error}, with rc={res.ExitStatus}");
+            }
             logger.Log("Response: " + res.Result);
             return res;
         }

@@ -261,10 +261,11 @@ namespace DaemonTests
         }
 
         [Fact]
-        public void CameraAnswersAnErrorWhenSoclientRefuses()
+        public void CameraAnswersAnErrorWhenSoclientRefusesOrBdrnucFails()
         {
             string camera = Open("BidentifierMwir", Camera);
             Assert.Contains("Soclient command:<soclient bdrlens goto_fov i::7> failed", Error(Execute(camera, "set_fov", P("int", 7))));
+            Assert.Contains("Failed when executing \"bdrnuc restore 9\"", Error(Execute(camera, "restore_nuc", P("int", 9))));
             Ok(Close(camera));
         }
     }

@@ -85,13 +85,5 @@ namespace DaemonTests
         protected override string ResetPosition => "reset_poisition";
         protected override object Camera => new { ip = "127.0.0.1", username = "camera", password = "bidentifier" };
         protected override object[] SetNuc(int index) => new[] { P("int", index) };
-
-        [Fact]
-        public void CameraAnswersAnErrorWhenBdrnucFails()
-        {
-            string camera = Open("BidentifierMwir", Camera);
-            Assert.Contains("Failed when executing \"bdrnuc restore 9\"", Error(Execute(camera, "restore_nuc", P("int", 9))));
-            Ok(Close(camera));
-        }
     }
 }
