@@ -21,7 +21,6 @@ namespace DaemonTests
         }
 
         protected abstract string StopEmitter { get; }
-        protected abstract string ResetPosition { get; }
         protected abstract object Camera { get; }
         protected abstract object[] SetNuc(int index);
 
@@ -132,7 +131,7 @@ namespace DaemonTests
             Assert.Equal(250.5f, Read(rail, "get_position", "position"));
             Assert.Contains("Failed to move motor rail at position 5000", Error(Execute(rail, "set_position", P("float", 5000))));
             Assert.Equal(250.5f, Read(rail, "get_position", "position"));
-            Ok(Execute(rail, ResetPosition));
+            Ok(Execute(rail, "reset_position"));
             Assert.Equal(0f, Read(rail, "get_position", "position"));
             JsonElement info = Ok(Execute(rail, "get_info"));
             Assert.Equal("RAIL-2", info.GetProperty("serial-number").GetString());

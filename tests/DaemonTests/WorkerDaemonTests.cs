@@ -14,7 +14,6 @@ namespace DaemonTests
         }
 
         protected override string StopEmitter => "stop_emitter";
-        protected override string ResetPosition => "reset_position";
         protected override object Camera => new { ip = "127.0.0.1", username = "camera", password = "bidentifier", port = 22 };
         protected override object[] SetNuc(int index) => new[] { P("int", index), P("int", 1) };
 
@@ -82,7 +81,6 @@ namespace DaemonTests
         }
 
         protected override string StopEmitter => "stop_emiter";
-        protected override string ResetPosition => "reset_poisition";
         protected override object Camera => new { ip = "127.0.0.1", username = "camera", password = "bidentifier" };
         protected override object[] SetNuc(int index) => new[] { P("int", index) };
     }

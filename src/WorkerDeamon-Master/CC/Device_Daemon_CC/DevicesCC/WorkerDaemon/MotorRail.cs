@@ -19,6 +19,10 @@ namespace DeviceDaemon.Modules
                 ResetPosition,
                 new List<Type>()
             ),
+            ["reset_position"] = new CommandDefinition(
+                ResetPosition,
+                new List<Type>()
+            ),
             ["set_position"] = new CommandDefinition(
                 SetPosition,
                 new List<Type>
