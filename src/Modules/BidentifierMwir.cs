@@ -90,7 +90,7 @@ namespace WorkerDaemon.Modules
         private Dictionary<string, object> SetDigitalZoom(List<object> param)
         {
             var digital_zoom = param[0];
-            var cmd = $"soclient bdrvc vpb_set_zoom f::{digital_zoom:0.00}::i::0::i::0::i::-1::i::-1";
+            var cmd = FormattableString.Invariant($"soclient bdrvc vpb_set_zoom f::{digital_zoom:0.00}::i::0::i::0::i::-1::i::-1");
             SendSoclientCmd(cmd);
             return new Dictionary<string, object>();
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using Xunit;
@@ -17,6 +18,7 @@ namespace DaemonTests
         {
             Environment.SetEnvironmentVariable("INFRAMET_BLACKBODIES", "BB-1");
             Environment.SetEnvironmentVariable("INFRAMET_RAILS", "RAIL-1,RAIL-2");
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo("de-DE"); // a host whose decimal separator is a comma
             daemon = InProcess(createDaemon);
         }
 

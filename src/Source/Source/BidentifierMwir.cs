@@ -136,7 +136,7 @@ namespace DeviceDaemon.Modules
         }
         private Dictionary<string, object> SetDigitalZoom(List<object> param)
         {
-            SendSoclientCmd($"soclient bdrvc vpb_set_zoom f::{param[0]:0.00}::i::0::i::0::i::-1::i::-1");
+            SendSoclientCmd(FormattableString.Invariant($"soclient bdrvc vpb_set_zoom f::{param[0]:0.00}::i::0::i::0::i::-1::i::-1"));
             return new Dictionary<string, object> { };
         }
 
