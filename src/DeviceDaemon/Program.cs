@@ -12,10 +12,10 @@ namespace DeviceDaemon
                 throw new System.Exception("Not enough input args. Usage: WorkerDaemon.exe <log-file-path>");
             }
 
-            var Daemon = new Daemon(Console.OpenStandardInput(),
+            var daemon = new Daemon(Console.OpenStandardInput(),
                                     Console.OpenStandardOutput(),
                                     args[0]);
-            Daemon.Run();
+            daemon.Run();
         }
     }
 }

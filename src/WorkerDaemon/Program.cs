@@ -12,8 +12,8 @@ namespace WorkerDaemon
             {
                 throw new Exception("Not enough input args. Usage: WorkerDaemon.exe <log-file-path>");
             }
-            Daemon deamon = new Daemon(Console.OpenStandardInput(), Console.OpenStandardOutput(), args[0]);
-            deamon.Run();
+            Daemon daemon = new Daemon(Console.OpenStandardInput(), Console.OpenStandardOutput(), args[0]);
+            daemon.Run();
         }
     }
 }

@@ -122,13 +122,13 @@ namespace DeviceDaemon.Modules
 
         private Dictionary<string, object> GetDeviceTemperatures(List<object> param)
         {
-            var ambientTemp = SendSsh("bdrtoolkit ts-temp");
+            var carrierTemp = SendSsh("bdrtoolkit ts-temp");
             var lensTemp = SendSoclientCmd("soclient bdrlens status");
             var sensorAmbientTemp = SendSoclientCmd("soclient bdrvc vpb_get_reg s::iddca-ambient-temp-c");
             var sensorTemp = SendSoclientCmd("soclient bdrvc vpb_get_reg s::iddca-temp-k");
 
             return new Dictionary<string, object>{ 
-                    ["carrier"] = (int)Convert.ToDouble(ambientTemp.Result, CultureInfo.InvariantCulture),
+                    ["carrier"] = (int)Convert.ToDouble(carrierTemp.Result, CultureInfo.InvariantCulture),
                     ["lens-driver"] = Convert.ToInt32(lensTemp[2]),
                     ["sensor-ambient"] = Convert.ToInt32(sensorAmbientTemp[0]),
                     ["sensor-internal"] = (int)(Convert.ToInt32(sensorTemp[0]) / 100)

@@ -28,7 +28,7 @@ namespace DeviceDaemon.Modules
             logger = lg;
             systemType = GetSystemType();
             serverVersion = GetServerVersion();
-            serialNumber = GetSerailNumber();
+            serialNumber = GetSerialNumber();
             
             logger.Log($"Connected to CC <ip:{ip}, port{port}>");
 
@@ -82,13 +82,13 @@ namespace DeviceDaemon.Modules
         };
         private Dictionary<string, object> GetStatus(List<object> arg)
         {
-            String temperature_hexstring = GetVariableValue(TemperatureIndex);
-            String humidity_hexstring = GetVariableValue(HumidityIndex);
+            String temperature = GetVariableValue(TemperatureIndex);
+            String humidity = GetVariableValue(HumidityIndex);
             
             return new Dictionary<string, object>
             {
-                ["temperature"] = Convert.ToDouble(temperature_hexstring, CultureInfo.InvariantCulture),
-                ["humidity"] = Convert.ToDouble(humidity_hexstring, CultureInfo.InvariantCulture),
+                ["temperature"] = Convert.ToDouble(temperature, CultureInfo.InvariantCulture),
+                ["humidity"] = Convert.ToDouble(humidity, CultureInfo.InvariantCulture),
             };
         }
 
@@ -203,7 +203,7 @@ namespace DeviceDaemon.Modules
             return SendCommand(cmd);
 
         }
-        private String GetSerailNumber()
+        private String GetSerialNumber()
         {
             // : cmdID,"GetUnitSerialNumber" = 99997, chamberData = |1|3
             byte[] cmd = CreateCommand("99997", new[] { "1", "3" });

@@ -439,27 +439,27 @@ namespace WorkerDaemon.Modules
         // Help function - upload file with Scp
         private void UploadFile(string localPath, string remotePath)
         {
-            using (var ssh = new ScpClient(this.ip, this.port, this.username, this.password))
+            using (var scp = new ScpClient(this.ip, this.port, this.username, this.password))
             {
-                ssh.Connect();
+                scp.Connect();
                 using (FileStream localFile = new FileStream(localPath, FileMode.Open))
                 {
-                    ssh.Upload(localFile, remotePath);
+                    scp.Upload(localFile, remotePath);
                 }
-                ssh.Disconnect();
+                scp.Disconnect();
             }
         }
         // Help function - download file with Scp
         private void DownloadFile(string localPath, string remotePath)
         {
-            using (var ssh = new ScpClient(this.ip, this.port, this.username, this.password))
+            using (var scp = new ScpClient(this.ip, this.port, this.username, this.password))
             {
-                ssh.Connect();
+                scp.Connect();
                 using (FileStream localFile = new FileStream(localPath, FileMode.Create))
                 {
-                    ssh.Download(remotePath, localFile);
+                    scp.Download(remotePath, localFile);
                 }
-                ssh.Disconnect();
+                scp.Disconnect();
             }
         }
 

@@ -32,7 +32,7 @@ namespace WorkerDaemon.Modules {
 
             systemType = GetSystemType();
             serverVersion = GetServerVersion();
-            serialNumber = GetSerailNumber();
+            serialNumber = GetSerialNumber();
             logger.Log($"Connected to CC <ip:{ip}, port{port}>");
             logger.Log("Test System Type: " + systemType);
             logger.Log("Serial Number: " + serialNumber);
@@ -176,7 +176,7 @@ namespace WorkerDaemon.Modules {
             return SendCommand(cmd);
         }
 
-        private string GetSerailNumber()
+        private string GetSerialNumber()
         {
             var cmd = CreateCommand("99997", new string[] { "1", "3" });
             return SendCommand(cmd);

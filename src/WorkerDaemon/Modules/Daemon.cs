@@ -197,12 +197,12 @@ namespace WorkerDaemon.Modules
             var deviceType = parameters[0] as string;
             // Device creation description
             var creationParams = parameters[1] as Dictionary<string, object>;
-            if (!_supportedDeviceTypes.TryGetValue(deviceType, out Type constructor))
+            if (!_supportedDeviceTypes.TryGetValue(deviceType, out Type type))
                 throw new ArgumentException("Unsupported device type: " + deviceType);
 
             // Get constructors
             creationParams["lg"] = _logger;
-            var arguments = constructor.GetConstructors()
+            var arguments = type.GetConstructors()
                 .First()
                 .GetParameters()
                 .Select(p => creationParams[p.Name])
@@ -212,7 +212,7 @@ namespace WorkerDaemon.Modules
             {
                 /* Here we call CTOR of the  device(BB, CC, etc...) and thus create device connection instance, 
                  * and return it as a IControlDevice class. */
-                ctrlDev = Activator.CreateInstance(constructor, arguments) as IControlDevice;
+                ctrlDev = Activator.CreateInstance(type, arguments) as IControlDevice;
             } 
             catch (TargetInvocationException ex) when (ex.InnerException != null)
             {

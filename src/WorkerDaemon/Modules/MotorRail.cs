@@ -28,12 +28,12 @@ namespace WorkerDaemon.Modules
         {
             this.logger = lg;
                 
-            var drm = DeviceRetriever.Instance;
+            var retriever = DeviceRetriever.Instance;
 
-            drm.RetrieveDevice(true);
-            logger.Log(string.Format("Found <{0}> motor rail instances.", drm.Count));
+            retriever.RetrieveDevice(true);
+            logger.Log(string.Format("Found <{0}> motor rail instances.", retriever.Count));
 
-            foreach (var d in drm)
+            foreach (var d in retriever)
                 if (d.SerialNumber == serialNumber) 
                 {
                     device = d;
