@@ -131,7 +131,7 @@ namespace DeviceDaemon.Modules
                     ["carrier"] = (int)Convert.ToDouble(carrierTemp.Result, CultureInfo.InvariantCulture),
                     ["lens-driver"] = Convert.ToInt32(lensTemp[2]),
                     ["sensor-ambient"] = Convert.ToInt32(sensorAmbientTemp[0]),
-                    ["sensor-internal"] = (int)(Convert.ToInt32(sensorTemp[0]) / 100)
+                    ["sensor-internal"] = Convert.ToInt32(sensorTemp[0]) / 100
                 };
         }
         private Dictionary<string, object> SetDigitalZoom(List<object> param)
@@ -417,10 +417,9 @@ namespace DeviceDaemon.Modules
                 throw new ApplicationException($"Soclient command:<{cmd}> failed. Response: <{shell.Result}>");
             }
 
-            var result = lines.Skip(4)
-                               .Where((_, i) => (i % 2) == 1)
-                               .ToList();
-            return result;
+            return lines.Skip(4)
+                        .Where((_, i) => (i % 2) == 1)
+                        .ToList();
         }
     }
 }

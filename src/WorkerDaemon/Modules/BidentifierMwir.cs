@@ -137,7 +137,7 @@ namespace WorkerDaemon.Modules
         private Dictionary<string, object> GetLensPosition(List<object> param)
         {
             var res = this.SendSoclientCmd("soclient bdrlens status");
-            Dictionary<string, object> ret = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 { "zoom", Convert.ToUInt32(res[0]) },
                 { "focus", Convert.ToUInt32(res[1]) },
@@ -148,7 +148,6 @@ namespace WorkerDaemon.Modules
                 { "zoom-absolute", Convert.ToUInt32(res[6]) },
                 { "focus-absolute", Convert.ToUInt32(res[7]) }
             };
-            return ret;
         }
 
         private Dictionary<string, object> SetDisplayEnable(List<object> param)
@@ -173,22 +172,20 @@ namespace WorkerDaemon.Modules
         private Dictionary<string, object> GetFps(List<object> param)
         {
             var res = this.SendSoclientCmd("soclient bdrvc vpb_get_param s::fps");
-            Dictionary<string, object> ret = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 { "fps", Convert.ToUInt32(res[0]) }
             };
-            return ret;
         }
 
         // Get BidentifierMwir integration time.
         private Dictionary<string, object> GetIntegrationTime(List<object> param)
         {
             var res = this.SendSoclientCmd("soclient bdrvc vpb_get_param s::integration-time");
-            Dictionary<string, object> ret = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 { "integration-time", Convert.ToUInt32(res[0]) },
             };
-            return ret;
         }
 
         private Dictionary<string, object> SetFps(List<object> param)
@@ -317,7 +314,7 @@ namespace WorkerDaemon.Modules
         public Dictionary<string, object> OnePointNUC(List<object> param)
         {
             // Sensor has to be on previously
-            SshCommand cmd = SendSsh("bdrnuc 1pnuc");
+            SendSsh("bdrnuc 1pnuc");
             return new Dictionary<string, object>();
         }
 
@@ -325,7 +322,7 @@ namespace WorkerDaemon.Modules
         public Dictionary<string, object> OnePointNUCDefocus(List<object> param)
         {
             // Sensor has to be on previously
-            SshCommand cmd = SendSsh("bdrnuc 1pnucd");
+            SendSsh("bdrnuc 1pnucd");
             return new Dictionary<string, object>();
         }
 

@@ -193,7 +193,7 @@ namespace WorkerDaemon.Modules
                 ? device.Information.Capabilities.AbsoluteTemperature
                 : device.Information.Capabilities.DifferentialTemperature;
             /* Check if the temperature is in range: */
-            if (!TemperatureRange.Contains((float)desiredTemp))
+            if (!TemperatureRange.Contains(desiredTemp))
             {
                 throw new System.ArgumentException(
                     $"BB<{serialNumber}>:Trying to configure temperature({desiredTemp})C, " +
@@ -202,7 +202,7 @@ namespace WorkerDaemon.Modules
             }
 
             /* Now ready to set, since the specified temperature is in range! */
-            device.Controller.Set(mode: mode, temperature: (float)desiredTemp);
+            device.Controller.Set(mode: mode, temperature: desiredTemp);
             logger.Log($"BB<{serialNumber}> device configured in mode <{mode}> with temperature {desiredTemp}C.");
             return true;
         }

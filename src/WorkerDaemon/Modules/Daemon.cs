@@ -295,7 +295,7 @@ namespace WorkerDaemon.Modules
         public override void Write(Utf8JsonWriter writer, float value, JsonSerializerOptions options)
         {
             // Round to 2 decimal places before writing
-            double rounded = Math.Round((double)value, 2);
+            double rounded = Math.Round(value, 2);
             writer.WriteNumberValue(rounded);
         }
     }
