@@ -94,9 +94,9 @@ namespace WorkerDaemon.Modules {
             var temperature = (float)arg[0];
             var humidity = (float)arg[1];
             /* Configure temperature. */
-            SendCommand(CreateCommand("11001", new string[] { "1", "1", temperature.ToString("0.0", CultureInfo.InvariantCulture) }));
+            SendCommand(CreateCommand("11001", new string[] { "1", TemperatureIndex, temperature.ToString("0.0", CultureInfo.InvariantCulture) }));
             /* Configure humidity. */
-            SendCommand(CreateCommand("11001", new string[] { "1", "2", humidity.ToString("0.0", CultureInfo.InvariantCulture) }));
+            SendCommand(CreateCommand("11001", new string[] { "1", HumidityIndex, humidity.ToString("0.0", CultureInfo.InvariantCulture) }));
             /* Start chamber. */
             var cmd = CreateCommand("14001", new string[] { "1", "1", "1" });
             SendCommand(cmd);
